@@ -106,7 +106,7 @@ public sealed class GitService : IDisposable
         }).ToList();
     }
 
-    public List<GitCommitInfo> GetLog(string? fromOid = null, int max = 500)
+    public List<GitCommitInfo> GetLog(string? fromOid = null, int maxCount = 500)
     {
         if (_repo == null) return new();
         try
@@ -127,10 +127,10 @@ public sealed class GitService : IDisposable
                     filter.IncludeReachableFrom = commit;
             }
 
-            // Take caps the walk at max commits, 500 by default. MessageShort keeps only the first
+            // Take caps the walk at maxCount commits, 500 by default. MessageShort keeps only the first
             // line of each message, and the author time becomes Unix seconds.
             return _repo.Commits.QueryBy(filter)
-                .Take(max)
+                .Take(maxCount)
                 .Select(c => new GitCommitInfo
                 {
                     Oid = c.Sha,
