@@ -270,8 +270,9 @@ public sealed class GitService : IDisposable
         // Name and email come from the repository's git configuration, and the same signature is
         // used for author and committer.
         var sig = _repo.Config.BuildSignature(DateTimeOffset.Now);
-        // Commits whatever is currently staged in the index.
-        _repo.Commit(message, sig, sig);
+        // Commits whatever is currently staged in the index. The message box separates lines with
+        // \r, so every line break is stored as git's \n.
+        _repo.Commit(message.ReplaceLineEndings("\n"), sig, sig);
     }
 
     // ---- Branches ----
@@ -349,6 +350,7 @@ public sealed class GitService : IDisposable
             {
                 if (line.StartsWith("@@", StringComparison.Ordinal) || line.StartsWith("---", StringComparison.Ordinal) ||
                     line.StartsWith("+++", StringComparison.Ordinal) || line.StartsWith("diff", StringComparison.Ordinal) ||
+                    line.StartsWith("new file mode", StringComparison.Ordinal) || line.StartsWith("deleted file mode", StringComparison.Ordinal) ||
                     line.StartsWith("index", StringComparison.Ordinal)) continue;
 
                 if (line.StartsWith('+'))
