@@ -24,7 +24,7 @@ public class StartTests
         using var app = Process.Start(psi)!;
         try
         {
-            var deadline = DateTime.UtcNow.AddSeconds(90);
+            var deadline = DateTime.UtcNow.AddSeconds(60);
             while (!(File.Exists(recent) && File.ReadAllText(recent).Contains($"path={repo.Path}\n")))
             {
                 Assert.False(app.HasExited, $"the program exited with code {(app.HasExited ? app.ExitCode : 0)}");
