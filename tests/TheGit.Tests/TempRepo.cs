@@ -29,8 +29,6 @@ public sealed class TempRepo : IDisposable
     public void Dispose()
     {
         Repo.Dispose();
-        foreach (var f in Directory.EnumerateFiles(Path, "*", SearchOption.AllDirectories))
-            File.SetAttributes(f, FileAttributes.Normal);
         Directory.Delete(Path, true);
     }
 }
