@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using LibGit2Sharp;
@@ -70,9 +71,10 @@ public sealed class GitService : IDisposable
             // tree also works; null leaves the current repository untouched.
             var repopath = Repository.Discover(path);
             if (repopath == null) return false;
-            // The previous repository is disposed only after a new repository path has been found.
+            // The previous repository is disposed only after the new repository has opened.
+            var repo = new Repository(repopath);
             _repo?.Dispose();
-            _repo = new Repository(repopath);
+            _repo = repo;
             return true;
         }
         catch (Exception) { return false; }
@@ -338,20 +340,29 @@ public sealed class GitService : IDisposable
                 NewFile = fileChanges.Path
             };
 
-            // Counters start at zero for each file and count only the lines seen: removed lines
-            // advance the left side, added lines the right, and context lines both. For example
-            // "-a", "+b", " c" give Removed left 1, then Added right 1, then Unchanged 2/2.
+            // Each @@ section header, "@@ -a,b +c,d @@", sets the counters to just before lines a
+            // and c; after it removed lines advance the left side, added lines the right, and
+            // context lines both. For example "@@ -1,2 +1,2 @@", "-a", "+b", " c" give Removed left 1,
+            // then Added right 1, then Unchanged 2/2.
             int oldLine = 0, newLine = 0;
+            bool inSection = false;
             string? patchText = fileChanges.Patch;
             // A file with empty patch text produces no hunk.
             if (string.IsNullOrEmpty(patchText)) continue;
 
             foreach (var line in patchText.Split('\n'))
             {
-                if (line.StartsWith("@@", StringComparison.Ordinal) || line.StartsWith("---", StringComparison.Ordinal) ||
-                    line.StartsWith("+++", StringComparison.Ordinal) || line.StartsWith("diff", StringComparison.Ordinal) ||
-                    line.StartsWith("new file mode", StringComparison.Ordinal) || line.StartsWith("deleted file mode", StringComparison.Ordinal) ||
-                    line.StartsWith("index", StringComparison.Ordinal)) continue;
+                if (line.StartsWith("@@", StringComparison.Ordinal))
+                {
+                    var ranges = line.Split(' ');
+                    oldLine = int.Parse(ranges[1].Split(',')[0][1..], CultureInfo.InvariantCulture) - 1;
+                    newLine = int.Parse(ranges[2].Split(',')[0][1..], CultureInfo.InvariantCulture) - 1;
+                    inSection = true;
+                    continue;
+                }
+                // Lines before the first section are the file's header (diff, index, mode, rename
+                // and binary lines, ---, +++), and a "\" line only notes a missing final newline.
+                if (!inSection || line.StartsWith('\\')) continue;
 
                 if (line.StartsWith('+'))
                 {
@@ -367,9 +378,8 @@ public sealed class GitService : IDisposable
                 }
                 else if (line.Length > 0)
                 {
-                    // Context lines lose their leading space, and any other non-empty line is kept
-                    // whole and counted on both sides. Empty strings, such as the one Split yields
-                    // after a final newline, are skipped.
+                    // Context lines lose their leading space and are counted on both sides. Empty
+                    // strings, such as the one Split yields after a final newline, are skipped.
                     var content = line.StartsWith(' ') ? line[1..] : line;
                     oldLine++;
                     newLine++;
@@ -377,9 +387,9 @@ public sealed class GitService : IDisposable
                 }
             }
 
-            // A file whose patch held only header lines adds nothing.
-            if (hunk.Lines.Count > 0)
-                hunks.Add(hunk);
+            // A file whose patch holds only header lines, such as a binary file, a rename or a
+            // mode change, is still listed, with no lines.
+            hunks.Add(hunk);
         }
         return hunks;
     }

@@ -40,6 +40,13 @@ public class GitServiceTests : IDisposable
             Assert.False(_git.Open(plain));
             Assert.True(_git.IsOpen);
             Assert.Equal(_temp.Path, _git.WorkDir);
+
+            // A repository that is found but fails to open leaves the current one working too.
+            Repository.Init(plain);
+            using (var broken = new Repository(plain)) broken.Config.Set("core.repositoryformatversion", 99);
+            Assert.False(_git.Open(plain));
+            Assert.Equal(_temp.Path, _git.WorkDir);
+            Assert.NotEmpty(_git.GetBranches());
         }
         finally { Directory.Delete(plain, true); }
     }
@@ -84,12 +91,20 @@ public class GitServiceTests : IDisposable
     [Fact]
     public void DiffCommit_ShowsARootCommitAsAdded_AndNumbersTheLinesOfAChange()
     {
+        _temp.Write("bin.dat", "\0\u0001");
+        Commands.Stage(_temp.Repo, "bin.dat");
         var root = _temp.Commit("a.txt", "a\nc\n");
         var change = _temp.Commit("a.txt", "b\nc\n");
+        var tenLines = string.Concat(Enumerable.Range(1, 10).Select(i => $"{i}\n"));
+        _temp.Commit("n.txt", tenLines + "-- rule\n");
+        var rule = _temp.Commit("n.txt", tenLines + "++ rule\n");
         var git = Open();
 
-        var added = Assert.Single(git.DiffCommit(root.Sha));
-        Assert.Equal("a.txt", added.NewFile);
+        // The binary file is listed with no lines: its header lines are not content.
+        var rootHunks = git.DiffCommit(root.Sha);
+        Assert.Equal(new[] { "a.txt", "bin.dat" }, rootHunks.Select(h => h.NewFile));
+        Assert.Empty(rootHunks[1].Lines);
+        var added = rootHunks[0];
         Assert.Equal(new[] { ("a", DiffLineType.Added, 0, 1), ("c", DiffLineType.Added, 0, 2) },
             added.Lines.Select(l => (l.Content, l.Type, l.LeftLine, l.RightLine)));
 
@@ -97,6 +112,13 @@ public class GitServiceTests : IDisposable
         var changed = Assert.Single(git.DiffCommit(change.Sha));
         Assert.Equal(new[] { ("a", DiffLineType.Removed, 1, 0), ("b", DiffLineType.Added, 0, 1), ("c", DiffLineType.Unchanged, 2, 2) },
             changed.Lines.Select(l => (l.Content, l.Type, l.LeftLine, l.RightLine)));
+
+        // A section further down is numbered from its @@ header, and changed lines that begin
+        // like the ---/+++ file headers are kept.
+        var ruled = Assert.Single(git.DiffCommit(rule.Sha));
+        Assert.Equal(new[] { ("8", DiffLineType.Unchanged, 8, 8), ("9", DiffLineType.Unchanged, 9, 9), ("10", DiffLineType.Unchanged, 10, 10),
+                ("-- rule", DiffLineType.Removed, 11, 0), ("++ rule", DiffLineType.Added, 0, 11) },
+            ruled.Lines.Select(l => (l.Content, l.Type, l.LeftLine, l.RightLine)));
     }
 
     [Fact]
