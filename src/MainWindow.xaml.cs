@@ -817,18 +817,18 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
-    private void OpenInEditor_Click(object sender, RoutedEventArgs e)
+    private async void OpenInEditor_Click(object sender, RoutedEventArgs e)
     {
         if (GetSelectedFilePath() is not string filePath || !_git.IsOpen) return;
         var fullPath = Path.Combine(_git.WorkDir!, filePath);
         if (File.Exists(fullPath))
         {
             try { using var _ = Process.Start(new ProcessStartInfo(fullPath) { UseShellExecute = true }); }
-            catch (Exception) { }
+            catch (Exception ex) { await ShowErrorAsync("Open in Editor Failed", ex.Message); }
         }
     }
 
-    private void CompareWithMeld_Click(object sender, RoutedEventArgs e)
+    private async void CompareWithMeld_Click(object sender, RoutedEventArgs e)
     {
         if (GetSelectedFilePath() is not string filePath || !_git.IsOpen) return;
         try
@@ -841,10 +841,15 @@ public sealed partial class MainWindow : Window
                 WorkingDirectory = workingDir,
                 UseShellExecute = false,
                 CreateNoWindow = true,
+                RedirectStandardError = true,
             };
-            using var _ = Process.Start(psi);
+            using var process = Process.Start(psi)!;
+            // git fails at once when the diff tool is missing; its message tells why.
+            var error = await process.StandardError.ReadToEndAsync();
+            await process.WaitForExitAsync();
+            if (process.ExitCode != 0) await ShowErrorAsync("Compare Failed", error);
         }
-        catch (Exception) { }
+        catch (Exception ex) { await ShowErrorAsync("Compare Failed", ex.Message); }
     }
 
     #endregion
