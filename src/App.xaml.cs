@@ -1,16 +1,16 @@
 namespace TheGit
 {
-    using global::System;
-    using global::Microsoft.UI.Xaml;
+    using System;
+    using Microsoft.UI.Xaml;
 
-    public partial class App : global::Microsoft.UI.Xaml.Application
+    public partial class App : Application
     {
-        private global::Microsoft.UI.Xaml.Window _window;
+        private Window _window;
 
         /// <summary>
         /// Gets the instance held alive for the life of the app.
         /// </summary>
-        public static global::Microsoft.UI.Xaml.Window MainWindow { get; private set; }
+        public static Window MainWindow { get; private set; }
 
         public App()
         {
@@ -21,7 +21,7 @@ namespace TheGit
         /// Invoked when the application is launched.
         /// </summary>
         /// <param name="args">Launched args.</param>
-        protected override void OnLaunched(global::Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+        protected override void OnLaunched(LaunchActivatedEventArgs args)
         {
             _window = new MainWindow();
             MainWindow = _window;
