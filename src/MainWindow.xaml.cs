@@ -197,12 +197,11 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(openBtn, 0);
             itemGrid.Children.Add(openBtn);
 
-            var removePath = repo.Path;
             var removeBtn = new Button
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 Style = (Style)Application.Current.Resources["TitleBarButtonStyle"],
-                Tag = removePath
+                Tag = repo.Path
             };
             ToolTipService.SetToolTip(removeBtn, "Remove from recent");
             AutomationProperties.SetName(removeBtn, "Remove from recent");
@@ -340,8 +339,7 @@ public sealed partial class MainWindow : Window
         }
         else if (index > 0 && (index - 1) < _commits.Count)
         {
-            var commit = _commits[index - 1];
-            ShowCommit(commit);
+            ShowCommit(_commits[index - 1]);
         }
     }
 
@@ -503,7 +501,7 @@ public sealed partial class MainWindow : Window
                 panel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20) });
                 panel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                if (line.Type != default(DiffLineType))
+                if (line.Type != DiffLineType.Unchanged)
                     panel.Background = line.Type == DiffLineType.Added ? AddedBg : RemovedBg;
 
                 var leftNumBlock = new TextBlock
@@ -820,7 +818,7 @@ public sealed partial class MainWindow : Window
     private async void OpenInEditor_Click(object sender, RoutedEventArgs e)
     {
         if (GetSelectedFilePath() is not string filePath || !_git.IsOpen) return;
-        var fullPath = Path.Combine(_git.WorkDir!, filePath);
+        var fullPath = Path.Combine(_git.WorkDir, filePath);
         if (File.Exists(fullPath))
         {
             try { using var _ = Process.Start(new ProcessStartInfo(fullPath) { UseShellExecute = true }); }
@@ -833,12 +831,11 @@ public sealed partial class MainWindow : Window
         if (GetSelectedFilePath() is not string filePath || !_git.IsOpen) return;
         try
         {
-            var workingDir = _git.WorkDir!;
             var psi = new ProcessStartInfo
             {
                 FileName = "git",
                 ArgumentList = { "difftool", "--no-prompt", "--tool=meld", "--", filePath },
-                WorkingDirectory = workingDir,
+                WorkingDirectory = _git.WorkDir,
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardError = true,
@@ -895,7 +892,7 @@ public sealed partial class MainWindow : Window
 
     private async Task ScanForRepositoriesAsync(string folderPath)
     {
-        DiscoveryTitle.Text = $"Scanning {System.IO.Path.GetFileName(folderPath)}…";
+        DiscoveryTitle.Text = $"Scanning {Path.GetFileName(folderPath)}…";
         DiscoverySubtitle.Text = folderPath;
         DiscoveryTree.RootNodes.Clear();
         DiscoveryPanel.Visibility = Visibility.Visible;
@@ -914,7 +911,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        DiscoveryTitle.Text = $"Discovered repositories in {System.IO.Path.GetFileName(folderPath)}";
+        DiscoveryTitle.Text = $"Discovered repositories in {Path.GetFileName(folderPath)}";
 
         var root = await Task.Run(() => GitRepoScanner.BuildFolderTree(folderPath, repos));
 
