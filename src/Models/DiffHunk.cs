@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace TheGit.Models;
 
-/// <summary>Represents a single hunk (contiguous changed block) in a diff.</summary>
+/// <summary>Represents one file's changed lines in a diff, from all of its sections.</summary>
 public sealed class DiffHunk
 {
     public string OldFile { get; init; } = string.Empty;
